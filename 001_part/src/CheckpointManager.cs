@@ -1,0 +1,7 @@
+using ProRacingAI;
+
+/// <summary>
+/// Adds no members; all manager behaviour is inherited from BaseCheckpointManager.
+/// </summary>
+public class CheckpointManager : BaseCheckpointManager
+{ }

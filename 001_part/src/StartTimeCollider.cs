@@ -1,0 +1,7 @@
+using ProRacingAI;
+
+/// <summary>
+/// Adds no members; all start time behaviour comes from BaseStartTimeCollider.
+/// </summary>
+public class StartTimeCollider : BaseStartTimeCollider
+{}
