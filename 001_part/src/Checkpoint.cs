@@ -1,4 +1,3 @@
-using ProRacingAI;
 
 /// <summary>
 /// Adds no members, so all checkpoint behaviour comes from BaseCheckpoint.

@@ -1,4 +1,3 @@
-using ProRacingAI;
 
 /// <summary>
 /// Adds no members; all manager behaviour is inherited from BaseCheckpointManager.

@@ -1,5 +1,4 @@
 using UnityEngine;
-using ProRacingAI;
 
 public class MachineLearning : BaseMachineLearning
 {

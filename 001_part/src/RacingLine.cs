@@ -1,4 +1,3 @@
-using ProRacingAI;
 
 /// <summary>
 /// Adds no members; all racing line behaviour is inherited from BaseRacingLine.

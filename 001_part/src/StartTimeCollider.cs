@@ -1,4 +1,3 @@
-using ProRacingAI;
 
 /// <summary>
 /// Adds no members; all start time behaviour comes from BaseStartTimeCollider.

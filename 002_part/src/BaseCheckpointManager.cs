@@ -161,7 +161,7 @@ public class BaseCheckpointManager : MonoBehaviour
 	{
 		if (startTimeCollider != null)
 		{
-			string checkpointScript = "Checkpoint";
+			string checkpointScript = "StartTimeCollider";
 
 			BaseStartTimeCollider startTime = startTimeCollider.gameObject.GetComponent(checkpointScript) as BaseStartTimeCollider;
 
@@ -336,7 +336,7 @@ public class BaseCheckpointManager : MonoBehaviour
 				// Sector 0 is measured from the previous lap's last checkpoint, or from the start
 				// time on lap 0.
 				if (lap >= 0 &&
-					lap <= _GetCurrentLap(car) &&
+					lap < rInfo.laps.Count &&
 					rInfo.laps[lap] != null &&
 					rInfo.laps[lap].Count > sector)
 				{

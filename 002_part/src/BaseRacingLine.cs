@@ -372,9 +372,7 @@ public class BaseRacingLine : MonoBehaviour
             }
             catch(Exception)
             {
-                // A missing or malformed track colour falls back to yellow, while the field
-                // initialiser uses gray.
-                r.trackColor = Color.yellow;
+                r.trackColor = Color.gray;
             }
 
             try
@@ -784,10 +782,8 @@ public class BaseRacingLine : MonoBehaviour
                 return i;
             }
         }
-        // Returns -1 when t is at or past every sector's end. Callers that index sectors with the
-        // result then fail. For example, with a single default sector ending at 1.0, a t of 1.0
-        // gives -1.
-        return -1;
+        // At or past every sector's end, t belongs to the last sector.
+        return count - 1;
     }
 
     protected Vector3 _InterpolateRacingLinePosition(float t)
@@ -946,6 +942,59 @@ public class BaseRacingLine : MonoBehaviour
     protected void _Awake()
     {
         _ApplyChanges();
+    }
+
+    protected void OnDrawGizmos()
+    {
+        _OnDrawGizmos();
+    }
+
+    /// <summary>
+    /// Draws the line in each sector's colour, the track borders and the walls as short segments,
+    /// ten to a node, and each node with its local axes.
+    /// </summary>
+    protected void _OnDrawGizmos()
+    {
+        float step = 0.1f / nodes.Count;
+        for(float t = 0.0f; t < 1.0f; t += step)
+        {
+            if(showRacingLine)
+            {
+                Gizmos.color = sectors[_GetSectorIndex(t)].color;
+                Gizmos.DrawLine(_InterpolateRacingLinePosition(t), _InterpolateRacingLinePosition(t + step));
+            }
+            if(showTrack)
+            {
+                Gizmos.color = trackColor;
+                Gizmos.DrawLine(_InterpolateLeftBorderPosition(t), _InterpolateLeftBorderPosition(t + step));
+                Gizmos.DrawLine(_InterpolateRightBorderPosition(t), _InterpolateRightBorderPosition(t + step));
+            }
+            if(showWalls)
+            {
+                Gizmos.color = wallColor;
+                Gizmos.DrawLine(_InterpolateLeftWallPosition(t), _InterpolateLeftWallPosition(t + step));
+                Gizmos.DrawLine(_InterpolateRightWallPosition(t), _InterpolateRightWallPosition(t + step));
+            }
+        }
+
+        // The axes belong to the node markers, so a line whose nodes are hidden draws none.
+        if(showNodes)
+        {
+            foreach(RacingLineNode n in nodes)
+            {
+                Gizmos.color = nodeColor;
+                Gizmos.DrawSphere(n.position, 0.5f);
+                if(showLocalAxis)
+                {
+                    Gizmos.color = Color.blue;
+                    Gizmos.DrawLine(n.position, n.position + n.rotation * Vector3.forward);
+                    Gizmos.color = Color.green;
+                    Gizmos.DrawLine(n.position, n.position + n.rotation * Vector3.up);
+                    Gizmos.color = Color.red;
+                    Gizmos.DrawLine(n.position, n.position + n.rotation * Vector3.right);
+                }
+            }
+        }
     }
 }
 

@@ -421,12 +421,12 @@ public class ProRacingAI
 			{
 				input.throttle = 1;
 				input.brake = 0;
-				input.steering += 1f;
+				input.steering = 1;
 			}
 			else {
 				input.throttle = 0;
 				input.brake = 1;
-				input.steering -= -1f;
+				input.steering = -1;
 			}
 		}
 
