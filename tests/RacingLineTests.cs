@@ -88,6 +88,7 @@ public class RacingLineTests : SceneTest
 		line.ApplyChanges();
 
 		Assert.True(line.nodes[6].maxSpeed < line.nodes[2].maxSpeed);
+		Assert.Equal(line.nodes[6].maxSpeed, line.GetNode(6 / 16f).maxSpeed, 3);
 		Assert.Equal(line.nodes[2].rotation, line.GetNode(2 / 16f).rotation);
 		Near(line.GetNode(0.25f).position, line.GetNode(1.25f).position);
 		Assert.InRange(line.GetNode(14.5f / 16f).banking, -1f, 1f);

@@ -700,7 +700,6 @@ public class BaseRacingLine : MonoBehaviour
             leftWallDistances.Add(n.leftWallDistance);
             rightWallDistances.Add(n.rightWallDistance);
             bankings.Add(n.banking);
-            maxSpeeds.Add(n.maxSpeed);
         }
 
         _racingLinePositionControlPoints = vectorSpline.GenerateControlPoints(racingLinePositions.ToArray(), closedPath);
@@ -709,7 +708,6 @@ public class BaseRacingLine : MonoBehaviour
         _leftWallDistanceControlPoints = floatSpline.GenerateControlPoints(leftWallDistances.ToArray(), closedPath);
         _rightWallDistanceControlPoints = floatSpline.GenerateControlPoints(rightWallDistances.ToArray(), closedPath);
         _bankingControlPoints = angularInterpolation.GenerateControlPoints(bankings.ToArray(), closedPath);
-        _maxSpeedControlPoints = floatSpline.GenerateControlPoints(maxSpeeds.ToArray(), closedPath);
 
         // Rotations must exist before maximum speeds, because CalculateMaxSpeeds and the border
         // and wall positions below all use node rotations.
@@ -718,8 +716,8 @@ public class BaseRacingLine : MonoBehaviour
         // default sector if none exists.
         CalculateMaxSpeeds();
 
-        // Border and wall positions come from nodes after their rotations are set. This is why
-        // they are built after the first splines.
+        // Border and wall positions come from nodes after their rotations are set, and speed
+        // limits after CalculateMaxSpeeds. This is why they are built after the first splines.
         List<Vector3> leftBorderPositions = new List<Vector3>();
         List<Vector3> rightBorderPositions = new List<Vector3>();
         List<Vector3> leftWallPositions = new List<Vector3>();
@@ -730,12 +728,14 @@ public class BaseRacingLine : MonoBehaviour
             rightBorderPositions.Add(n.GetRightBorderPosition());
             leftWallPositions.Add(n.GetLeftWallPosition());
             rightWallPositions.Add(n.GetRightWallPosition());
+            maxSpeeds.Add(n.maxSpeed);
         }
 
         _leftBorderPositionControlPoints = vectorSpline.GenerateControlPoints(leftBorderPositions.ToArray(), closedPath);
         _rightBorderPositionControlPoints = vectorSpline.GenerateControlPoints(rightBorderPositions.ToArray(), closedPath);
         _leftWallPositionControlPoints = vectorSpline.GenerateControlPoints(leftWallPositions.ToArray(), closedPath);
         _rightWallPositionControlPoints = vectorSpline.GenerateControlPoints(rightWallPositions.ToArray(), closedPath);
+        _maxSpeedControlPoints = floatSpline.GenerateControlPoints(maxSpeeds.ToArray(), closedPath);
     }
 
     protected RacingLineNode _GetNode(float t)
