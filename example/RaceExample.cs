@@ -46,6 +46,7 @@ public static class RaceExample
 
 		Send("Start", null);
 
+		List<Collider> triggers = new List<Collider>(checkpoints) { manager.startTimeCollider };
 		HashSet<(Rigidbody, Collider)> inside = new HashSet<(Rigidbody, Collider)>();
 		while (Time.fixedTime < TimeCap && !cars.TrueForAll(car => manager.GetLastCompletedLap(car) == manager.laps - 1))
 		{
@@ -55,7 +56,6 @@ public static class RaceExample
 			{
 				car.transform.position += car.velocity * Time.fixedDeltaTime;
 
-				List<Collider> triggers = new List<Collider>(checkpoints) { manager.startTimeCollider };
 				foreach (Collider trigger in triggers)
 				{
 					bool within = Vector3.Distance(car.transform.position, trigger.transform.position) < TriggerRadius;
