@@ -26,8 +26,7 @@ public class AngularInterpolation
 		float[] controlPoints = FloatSpline.instance.GenerateControlPoints(values, closedPath);
 		for (int i = 1; i < controlPoints.Length; i++)
 		{
-			float delta = controlPoints[i] - controlPoints[i - 1];
-			controlPoints[i] -= 360f * Mathf.Floor((delta + 180f) / 360f);
+			controlPoints[i] = controlPoints[i - 1] + Wrap(controlPoints[i] - controlPoints[i - 1]);
 		}
 		return controlPoints;
 	}
@@ -37,7 +36,11 @@ public class AngularInterpolation
 	/// </summary>
 	public float Interpolate(float[] controlPoints, bool closedPath, float t)
 	{
-		float angle = FloatSpline.instance.Interpolate(controlPoints, closedPath, t);
+		return Wrap(FloatSpline.instance.Interpolate(controlPoints, closedPath, t));
+	}
+
+	protected static float Wrap(float angle)
+	{
 		return angle - 360f * Mathf.Floor((angle + 180f) / 360f);
 	}
 }

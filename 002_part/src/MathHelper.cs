@@ -55,7 +55,7 @@ public static class MathHelper
 		}
 		// The chord leaves the tangent at half the arc's angle.
 		float arcAngle = 2f * Mathf.Atan2(Mathf.Abs(local.x), local.z);
-		return GetCircleRadius(position, rotation, target) * arcAngle;
+		return chord * chord / (2f * Mathf.Abs(local.x)) * arcAngle;
 	}
 
 	/// <summary>
