@@ -609,7 +609,7 @@ public class BaseRacingLine : MonoBehaviour
             // Inserts a lead-in sector that ends halfway to the first boundary. It then becomes
             // the new sector 0.
             s.percentageEndOfSector = r.sectors[0].percentageEndOfSector / 2.0f;
-            s.color = (r.sectors[r.sectors.Count - 1].color + r.sectors[0].color) / 3.0f;
+            s.color = (r.sectors[r.sectors.Count - 1].color + r.sectors[0].color) / 2.0f;
             r.sectors.Insert(0, s);
 
             s = new TrackSector();
