@@ -161,13 +161,13 @@ public class BaseCheckpointManager : MonoBehaviour
 	{
 		if (startTimeCollider != null)
 		{
-			string checkpointScript = "StartTimeCollider";
+			string startTimeScript = "StartTimeCollider";
 
-			BaseStartTimeCollider startTime = startTimeCollider.gameObject.GetComponent(checkpointScript) as BaseStartTimeCollider;
+			BaseStartTimeCollider startTime = startTimeCollider.gameObject.GetComponent(startTimeScript) as BaseStartTimeCollider;
 
 			if (startTime == null)
 			{
-				startTime = (BaseStartTimeCollider)startTimeCollider.gameObject.AddComponent(checkpointScript);
+				startTime = (BaseStartTimeCollider)startTimeCollider.gameObject.AddComponent(startTimeScript);
 
 				startTime.vehicles = vehicles;
 			}
@@ -307,11 +307,11 @@ public class BaseCheckpointManager : MonoBehaviour
 
 			if (rInfo.startTime != null)
 			{
-				int currentSector = rInfo.laps.Count - 1;
+				int currentLap = rInfo.laps.Count - 1;
 
-				if (currentSector >= 0)
+				if (currentLap >= 0)
 				{
-					lastCompletedSector = rInfo.laps[currentSector].Count - 1;
+					lastCompletedSector = rInfo.laps[currentLap].Count - 1;
 				}
 			}
 		}
@@ -435,12 +435,12 @@ public class BaseCheckpointManager : MonoBehaviour
 				return;
 
 			int currentLap = _GetCurrentLap(car);
-			int lastSectorRecorder = _GetLastCompletedSector(car);
+			int lastCompletedSector = _GetLastCompletedSector(car);
 			int maxSectorId = checkpoints.Count - 1;
 
 			// first, or new, lap
-			if ((currentLap == 0 && lastSectorRecorder < 0) ||
-				(currentLap > 0 && currentLap < laps && lastSectorRecorder == maxSectorId))
+			if ((currentLap == 0 && lastCompletedSector < 0) ||
+				(currentLap > 0 && currentLap < laps && lastCompletedSector == maxSectorId))
 			{
 				if (checkpointId == 0)
 				{
@@ -448,7 +448,7 @@ public class BaseCheckpointManager : MonoBehaviour
 					rInfo.laps[currentLap].Add(Time.fixedTime);
 				}
 			}
-			else if (checkpointId == (lastSectorRecorder + 1))
+			else if (checkpointId == (lastCompletedSector + 1))
 			{
 				rInfo.laps[currentLap].Add(Time.fixedTime);
 			}

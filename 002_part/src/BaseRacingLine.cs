@@ -622,7 +622,7 @@ public class BaseRacingLine : MonoBehaviour
             for(int i = 0; i < r.sectors.Count; i++)
             {
                 float startOfSector = 0.0f;
-                float endOfsector = r.sectors[i].percentageEndOfSector;
+                float endOfSector = r.sectors[i].percentageEndOfSector;
 
                 if(i > 0)
                 {
@@ -631,7 +631,7 @@ public class BaseRacingLine : MonoBehaviour
 
                 // Look-ahead is 20 distance units expressed in spline parameter for this sector.
                 // For example, a 0.1 span covering 200 units gives 0.01.
-                r.sectors[i].lookAheadDistance = 20.0f * (endOfsector - startOfSector) / vectorSpline.GetDistance(r.racingLinePositionControlPoints, r.closedPath, startOfSector, endOfsector);
+                r.sectors[i].lookAheadDistance = 20.0f * (endOfSector - startOfSector) / vectorSpline.GetDistance(r.racingLinePositionControlPoints, r.closedPath, startOfSector, endOfSector);
             }
 
             for(int i = 0; i < r.sectors.Count; i++)

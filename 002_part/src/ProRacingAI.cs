@@ -275,7 +275,7 @@ public class ProRacingAI
 
 		// safe targets
 		Vector3 toCenter = node.position - position;
-		Vector3 nodeFoward = node.rotation * Vector3.forward;
+		Vector3 nodeForward = node.rotation * Vector3.forward;
 		Vector3 nodeUp = node.rotation * Vector3.up;
 
 		Vector3 leftBorderPosition = node.GetLeftBorderPosition();
@@ -292,7 +292,7 @@ public class ProRacingAI
 
 		// The sign of this angle tells which side of the line the car is on; negative pairs with
 		// the left border, positive with the right.
-		float trackAngle = MathHelper.GetAngle(nodeFoward, -toCenter, nodeUp); // negative for "upside" (60º) and positive for "downside" (60º)
+		float trackAngle = MathHelper.GetAngle(nodeForward, -toCenter, nodeUp); // negative for "upside" (60º) and positive for "downside" (60º)
 
 		float distanceFromCenterPoint;
 		float distanceFromLeftBorder;
