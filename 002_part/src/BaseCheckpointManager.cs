@@ -214,7 +214,7 @@ public class BaseCheckpointManager : MonoBehaviour
 
 					if (lapTime != null)
 					{
-						if (lapTime != null && lapTime < bestLapTime)
+						if (lapTime < bestLapTime)
 						{
 							bestLapTime = (float)lapTime;
 							bestLap = lap;

@@ -887,7 +887,7 @@ public class BaseRacingLine : MonoBehaviour
             // Each node's first speed limit comes from the radius of the circle through this node
             // and the next point, scaled by the grip of the node's sector and by gravity's
             // magnitude. Tighter curves therefore give lower limits.
-            nodes[i].maxSpeed = MathHelper.GetMaxSpeed(MathHelper.GetCircleRadius(position, rotation, nextPosition), 1.0f * sectors[sectorIndex].gripModifier, UnityEngine.Physics.gravity.magnitude);
+            nodes[i].maxSpeed = MathHelper.GetMaxSpeed(MathHelper.GetCircleRadius(position, rotation, nextPosition), sectors[sectorIndex].gripModifier, Physics.gravity.magnitude);
         }
 
         // This backward pass keeps repeating until no limit changes. A node may exceed its
